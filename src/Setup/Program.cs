@@ -31,7 +31,13 @@ namespace IdsIfcValidator.Setup
                 return RunUpdate();
             if (args.Any(a => a.Equals("/silent", StringComparison.OrdinalIgnoreCase)))
                 return RunSilent(args);
+            return RunWizard();
+        }
 
+        /// <summary>Мастер установки. Отдельный метод: Mono без WPF компилирует Main целиком,
+        /// и тихий режим не должен зависеть от PresentationFramework.</summary>
+        private static int RunWizard()
+        {
             var app = new System.Windows.Application { ShutdownMode = ShutdownMode.OnMainWindowClose };
             return app.Run(new SetupWindow());
         }
