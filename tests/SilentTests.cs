@@ -43,6 +43,11 @@ namespace IdsCoreSetup.Tests
                 Assert.Equal(0, box.Setup(out output, "/silent", "/uninstall", "/revit:2024", "/dir:" + dir));
 
                 Assert.Empty(Directory.GetFileSystemEntries(dir));
+
+                // без /revit: плагин ищется в папке /dir:, а не в папках Revit
+                Assert.Equal(0, box.Setup(out output, "/silent", "/revit:2024", "/dir:" + dir));
+                Assert.Equal(0, box.Setup(out output, "/silent", "/uninstall", "/dir:" + dir));
+                Assert.Empty(Directory.GetFileSystemEntries(dir));
             }
         }
 

@@ -52,7 +52,7 @@ namespace IdsIfcValidator.Setup
             string customDir = GetPrefixedArg(args, "/dir:");
             string versionArg = GetPrefixedArg(args, "/revit:");
 
-            List<string> versions = ResolveVersions(versionArg, uninstall, allUsers, out string resolveError);
+            List<string> versions = ResolveVersions(versionArg, uninstall, allUsers, customDir, out string resolveError);
             if (resolveError != null)
             {
                 Console.Error.WriteLine(resolveError);
@@ -209,7 +209,7 @@ namespace IdsIfcValidator.Setup
 
         /// <summary>Какие версии ставить: из ключа /revit:, иначе — все версии с найденным Revit
         /// (при удалении — все версии, где установлен плагин).</summary>
-        private static List<string> ResolveVersions(string arg, bool uninstall, bool allUsers, out string error)
+        private static List<string> ResolveVersions(string arg, bool uninstall, bool allUsers, string customDir, out string error)
         {
             error = null;
             if (!string.IsNullOrWhiteSpace(arg))
@@ -230,11 +230,13 @@ namespace IdsIfcValidator.Setup
             }
 
             // Without /revit:, installing targets versions whose Revit.exe exists, while
-            // uninstalling targets versions whose plugin DLL exists in the chosen scope.
+            // uninstalling targets versions whose plugin DLL exists in the chosen scope, or in the
+            // /dir: folder: that folder has no version in its path, so one version stands for it.
             var found = Installer.SupportedRevitVersions.Where(v =>
                 uninstall
-                    ? Installer.InstalledVersion(new InstallTarget { RevitVersion = v, AllUsers = allUsers }) != null
+                    ? Installer.InstalledVersion(new InstallTarget { RevitVersion = v, AllUsers = allUsers, CustomAddinsDir = customDir }) != null
                     : Installer.FindRevitExe(v) != null).ToList();
+            if (uninstall && !string.IsNullOrWhiteSpace(customDir)) found = found.Take(1).ToList();
             if (found.Count == 0)
                 error = uninstall
                     ? "Плагин не найден ни в одной папке надстроек."
