@@ -383,7 +383,7 @@ namespace IdsIfcValidator.Setup
             // Legacy and duplicate checks run only after all files were copied, so a failed copy
             // leaves old plugins in place.
             RemoveLegacyPlugins(target, log);
-            CleanupStrayManifests(target, log);
+            ReportDuplicateInstalls(target, log);
         }
 
         /// <summary>Удаляет установки плагинов, вошедших в IDS Core (отдельных больше нет) —
@@ -441,19 +441,19 @@ namespace IdsIfcValidator.Setup
         {
             var result = new List<string>();
             // та же версия в противоположной области установки
-            var shared = new InstallTarget { RevitVersion = current.RevitVersion, AllUsers = !current.AllUsers };
+            var opposite = new InstallTarget { RevitVersion = current.RevitVersion, AllUsers = !current.AllUsers };
             // Paths are compared because with equal paths the opposite scope would be the same
             // install, not a duplicate.
-            if (!string.Equals(shared.ManifestPath, current.ManifestPath, StringComparison.OrdinalIgnoreCase)
-                && File.Exists(shared.ManifestPath))
-                result.Add(shared.ManifestPath);
+            if (!string.Equals(opposite.ManifestPath, current.ManifestPath, StringComparison.OrdinalIgnoreCase)
+                && File.Exists(opposite.ManifestPath))
+                result.Add(opposite.ManifestPath);
             return result;
         }
 
         /// <summary>
         /// Duplicates are only reported, never deleted.
         /// </summary>
-        private static void CleanupStrayManifests(InstallTarget target, Action<string> log)
+        private static void ReportDuplicateInstalls(InstallTarget target, Action<string> log)
         {
             foreach (string path in FindDuplicateInstalls(target))
                 log("Внимание: для Revit " + target.RevitVersion + " есть вторая копия плагина — " +
