@@ -17,7 +17,7 @@ namespace IdsIfcValidator.Core
         public static string LogPath =>
             Path.Combine(
                 Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
-                "IdsIfcValidator", "log.txt");
+                Branding.DataFolder, "log.txt");
 
         public static void Write(string message)
         {

@@ -7,6 +7,7 @@ using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Threading;
 using System.Windows;
+using IdsIfcValidator.Core;
 using IdsIfcValidator.UI;
 
 namespace IdsIfcValidator.Setup
@@ -90,7 +91,7 @@ namespace IdsIfcValidator.Setup
         {
             string logPath = Path.Combine(
                 Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-                "IdsIfcValidator", "updates", "update.log");
+                Branding.DataFolder, "updates", "update.log");
             Directory.CreateDirectory(Path.GetDirectoryName(logPath));
             Action<string> log = text =>
             {
