@@ -233,11 +233,13 @@ namespace IdsIfcValidator.Setup
             // Without /revit:, installing targets versions whose Revit.exe exists, while
             // uninstalling targets versions whose plugin DLL exists in the chosen scope, or in the
             // /dir: folder: that folder has no version in its path, so one version stands for it.
-            var found = Installer.SupportedRevitVersions.Where(v =>
+            var candidates = uninstall && !string.IsNullOrWhiteSpace(customDir)
+                ? Installer.SupportedRevitVersions.Take(1)
+                : Installer.SupportedRevitVersions;
+            var found = candidates.Where(v =>
                 uninstall
                     ? Installer.InstalledVersion(new InstallTarget { RevitVersion = v, AllUsers = allUsers, CustomAddinsDir = customDir }) != null
                     : Installer.FindRevitExe(v) != null).ToList();
-            if (uninstall && !string.IsNullOrWhiteSpace(customDir)) found = found.Take(1).ToList();
             if (found.Count == 0)
                 error = uninstall
                     ? "Плагин не найден ни в одной папке надстроек."
